@@ -352,15 +352,15 @@ internal sealed class Discovery {
         // A single string is treated as a one-item list.
         var list = value is string ? new object[] { value } : value as System.Collections.IList;
         if (list == null) yield break;
-        // The trailing backslash stops a sibling folder whose name starts with the plugin folder's
+        // The trailing separator stops a sibling folder whose name starts with the plugin folder's
         // name from passing the prefix test. Rooted paths and ones that climb out with ".." are
         // dropped.
-        string root = Path.GetFullPath(directory).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var raw in list) {
             string path = raw as string;
             if (string.IsNullOrEmpty(path) || Path.IsPathRooted(path.Replace('/', '\\'))) continue;
             string full;
-            try { full = Path.GetFullPath(Path.Combine(directory, path.Replace('/', '\\'))); } catch (Exception) { continue; }
+            try { full = Path.GetFullPath(Path.Combine(directory, path.Replace('/', Path.DirectorySeparatorChar))); } catch (Exception) { continue; }
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;
             yield return full;
         }
@@ -393,7 +393,7 @@ internal sealed class Discovery {
                 string relative = file.Substring(baseDir.TrimEnd('\\').Length + 1);
                 // Drops ".md" and joins subfolders with ':'. For example, git\commit.md becomes
                 // "git:commit".
-                relative = relative.Substring(0, relative.Length - 3).Replace('\\', ':');
+                relative = relative.Substring(0, relative.Length - 3).Replace(Path.DirectorySeparatorChar, ':');
                 // Commands always use the path-based name, while agents prefer the frontmatter
                 // name.
                 string name = recursive ? relative : (FrontmatterName(text) ?? relative);

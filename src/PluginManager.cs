@@ -466,7 +466,7 @@ internal sealed class PluginManager {
 
             // The trailing separator stops a sibling such as ".staging-abc" from passing as inside
             // ".staging-ab".
-            string full = Path.GetFullPath(staging).TrimEnd('\\') + "\\";
+            string full = Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(staging);
             long total = 0;
             int count = 0;
@@ -485,7 +485,7 @@ internal sealed class PluginManager {
                     // A link could point back out of the staging folder.
                     throw new ToolException("插件压缩包里有符号链接，已拒绝安装：" + name, "unsafe_archive");
                 }
-                string out_ = Path.GetFullPath(Path.Combine(staging, rest.Replace('/', '\\')));
+                string out_ = Path.GetFullPath(Path.Combine(staging, rest.Replace('/', Path.DirectorySeparatorChar)));
                 if (!out_.StartsWith(full, StringComparison.OrdinalIgnoreCase)) {
                     throw new ToolException("插件压缩包里有不安全的路径：" + name, "unsafe_archive");
                 }

@@ -23,6 +23,7 @@ using System.Windows.Forms;
 internal static class Program {
     public const string Site = "https://portal.example/";
     public const string ExeName = "VelteVan Helper.exe";
+    public const string Version = "13.2026120504";
     private const string RunValue = "VelteVan Web Student";
     private const string Title = "VelteVan 助手";
     private static string dataDirectory, homeDirectory;

@@ -29,7 +29,6 @@ sealed class Helper : IDisposable {
     public Agent Agent;
     public string StopReason;
     public readonly string Token;
-    private readonly Thread ui;
     private int jobs;
 
     public Helper(LocalCap cap = LocalCap.Follow) {
@@ -46,25 +45,33 @@ sealed class Helper : IDisposable {
         Portal = new Portal(port, code, Path.Combine(Repo, "tests", "data", "github"));
         Portal.Start();
         Token = (string)Agent.Pair(Origin, code)["token"];
-        var ready = new ManualResetEventSlim();
-        ui = new Thread(delegate() {
+        Loop.Invoke((MethodInvoker)delegate {
             Settings = Settings.Load(Path.Combine(Root, "settings.json"));
             Settings.ProjectFolder = Project; Settings.Cap = cap;
-            using (Tray = new Tray(Settings, new Uri(Program.Site)))
-            using (var context = new ApplicationContext()) {
-                Agent = new Agent(Origin, Token, Settings, Tray);
-                Tray.Rules = Agent.Rules;
-                Tray.StopRequested += Agent.CancelAll; Tray.FolderChanged += Agent.Files.ResetWorkingDirectories; Tray.QuitRequested += Agent.Stop;
-                Tray.UnpairRequested += delegate { Agent.Revoke(); Agent.Stop(); };
-                Agent.Stopped += delegate(string reason) { Tray.OnUi(delegate { StopReason = reason; context.ExitThread(); }); };
-                Task.Run(() => Agent.RunAsync());
-                ready.Set();
-                Application.Run(context); Agent.Stop();
-            }
+            Tray = new Tray(Settings, new Uri(Program.Site));
+            Agent = new Agent(Origin, Token, Settings, Tray);
+            Tray.Rules = Agent.Rules;
+            Tray.StopRequested += Agent.CancelAll; Tray.FolderChanged += Agent.Files.ResetWorkingDirectories; Tray.QuitRequested += Agent.Stop;
+            Tray.UnpairRequested += delegate { Agent.Revoke(); Agent.Stop(); };
+            Agent.Stopped += delegate(string reason) { Tray.OnUi(delegate { StopReason = reason; }); };
         });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
+        Task.Run(() => Agent.RunAsync());
+    }
+
+    /// <summary>
+    /// One message loop for every helper of the run: under Mono only the first thread that runs
+    /// one can end it.
+    /// </summary>
+    private static readonly Control Loop = StartLoop();
+
+    private static Control StartLoop() {
+        Control control = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(delegate() { control = new Control(); control.CreateControl(); var handle = control.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
         ready.Wait();
+        return control;
     }
 
     public static string FindRepo() {
@@ -126,7 +133,7 @@ sealed class Helper : IDisposable {
     }
 
     public void Dispose() {
-        if (ui.IsAlive) { Tray.OnUi(delegate { Agent.Stop(); }); ui.Join(20000); }
+        Loop.Invoke((MethodInvoker)delegate { Agent.Stop(); Tray.Dispose(); });
         Portal.Dispose();
         try { Directory.Delete(Root, true); } catch (Exception) { }
     }

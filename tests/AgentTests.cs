@@ -201,4 +201,18 @@ public class AgentTests {
             }
         }
     }
+
+    [Fact]
+    public void Pick_folder_job_opens_the_folder_dialog() {
+        using (var helper = new Helper()) {
+            string id = helper.Send("device_pick_folder", new { timeout_seconds = 60 }, web: false);
+            Form[] open = null;
+            Assert.True(helper.Wait(() => (open = helper.OnUi(() => Application.OpenForms.Cast<Form>().ToArray())).Length >= 2), "no dialog");
+            Assert.Contains("VelteVan · 选择项目文件夹", open.Select(form => form.Text));
+            helper.OnUi(delegate { open.Last().Close(); return 0; });
+            var result = helper.Result(id);
+            Assert.Equal(false, result["chosen"]);
+            Assert.Equal(helper.Project, result["project_folder"]);
+        }
+    }
 }

@@ -187,8 +187,9 @@ internal sealed class ShellTool
         // saved so only errors raised by this command make it exit 1.
         builder.Append("$global:LASTEXITCODE = 0\n$__netaccessErrors = $Error.Count\n");
         // The user command sits in try so the finally can still record the directory after a
-        // terminating error.
-        builder.Append("try {\n").Append(command).Append("\n}\nfinally {\n");
+        // terminating error. Its output goes through Out-Default there, dot-sourced so the scope
+        // stays the script's, because PowerShell 7 drops formatted output still pending at exit.
+        builder.Append("try {\n. {\n").Append(command).Append("\n} | Out-Default\n}\nfinally {\n");
         if (directoryRecordPath != null)
             builder.Append("  try { [System.IO.File]::WriteAllText(").Append(Quote(directoryRecordPath)).Append(", (Get-Location).ProviderPath) } catch {}\n");
         builder.Append("}\n");

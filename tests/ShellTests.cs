@@ -18,7 +18,7 @@ public class ShellTests {
             Assert.True(result["duration_ms"] is int || result["duration_ms"] is long);
             string sub = Path.Combine(helper.Project, "sub");
             Assert.Equal(sub, result["cwd"]);
-            Assert.Equal(sub + "\n", helper.Run("windows_bash", new { command = "(Get-Location).Path" })["output"]);
+            Assert.Contains(sub + "\n", (string)helper.Run("windows_bash", new { command = "Get-Location" })["output"]);
             Assert.Equal(helper.Project, helper.Run("windows_bash", new { command = "Get-Location" }, scope: "s2")["cwd"]);
             var changed = (Action)typeof(Tray).GetField("FolderChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(helper.Tray);
             changed();

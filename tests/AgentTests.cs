@@ -171,8 +171,6 @@ public class AgentTests {
         }
         using (var helper = new Helper()) {
             Assert.True(helper.Wait(() => helper.Portal.Files != null));
-            helper.Portal.Add("{\"cancel\":\"wake\"}");
-            Thread.Sleep(500);
             using (var client = new HttpClient())
             using (var request = new HttpRequestMessage(HttpMethod.Post, new Uri(helper.Origin, "device/revoke")) { Content = new StringContent("{}") }) {
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", helper.Token);

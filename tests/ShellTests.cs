@@ -43,9 +43,9 @@ public class ShellTests {
             Assert.Equal(Path.Combine(helper.Data, "logs"), Path.GetDirectoryName(log));
             Assert.True(helper.Wait(() => File.ReadAllText(log).Contains("退出码 0")));
             Assert.Contains("1\tfrom-background", (string)helper.Run("windows_read", new { path = log })["content"]);
-            var pids = Enumerable.Range(0, 8).Select(n => helper.Run("windows_bash", new { command = "/bin/sleep 44", run_in_background = true })["pid"]).ToList();
+            for (int n = 0; n < 8; n++) helper.Run("windows_bash", new { command = "/bin/sleep 44", run_in_background = true });
             Assert.Equal("too_many_background", helper.Run("windows_bash", new { command = "Get-Date", run_in_background = true })["error"]);
-            Assert.True(AgentTests.Pgrep("/bin/sleep 44"));
+            Assert.True(helper.Wait(() => AgentTests.Pgrep("/bin/sleep 44")));
             helper.Agent.Stop();
             Assert.True(helper.Wait(() => !AgentTests.Pgrep("/bin/sleep 44")));
         }

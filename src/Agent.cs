@@ -33,6 +33,7 @@ internal sealed class Agent {
     private readonly FifoLock exclusive = new FifoLock();
     private long arrivals;
     private int stopped;
+    private volatile bool revoked;
 
     public event Action<string> Stopped;
 
@@ -217,14 +218,17 @@ internal sealed class Agent {
         shell.StopBackground();
         extensions.Shutdown();
         local.Dispose();
+        // After Revoke the portal refuses the token on purpose: that is the unpairing, not a lost
+        // connection.
         var handler = Stopped;
-        if (handler != null) handler(reason);
+        if (handler != null) handler(revoked ? "stop" : reason);
     }
 
     /// <summary>
     /// Best effort within 5 s, as the uninstaller does it.
     /// </summary>
     public void Revoke() {
+        revoked = true;
         try { Send(origin, token, "device/revoke", new Dictionary<string, object>(), TimeSpan.FromSeconds(5), CancellationToken.None); } catch (Exception) { }
     }
 

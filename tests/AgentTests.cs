@@ -162,11 +162,11 @@ public class AgentTests {
     public void Quit_and_unpair_end_the_helper_and_a_refused_token_ends_it_with_auth() {
         using (var helper = new Helper()) {
             Raise(helper, "QuitRequested");
-            Assert.True(helper.Wait(() => helper.StopReason == "stop"));
+            Assert.True(helper.Wait(() => helper.StopReason == "stop"), "quit");
         }
         using (var helper = new Helper()) {
             Raise(helper, "UnpairRequested");
-            Assert.True(helper.Wait(() => helper.StopReason == "stop"));
+            Assert.True(helper.Wait(() => helper.StopReason == "stop"), "unpair");
             Assert.Equal(401, Poll(helper));
         }
         using (var helper = new Helper()) {
@@ -176,7 +176,7 @@ public class AgentTests {
                 request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", helper.Token);
                 client.SendAsync(request).Wait();
             }
-            Assert.True(helper.Wait(() => helper.StopReason == "auth"));
+            Assert.True(helper.Wait(() => helper.StopReason == "auth"), "auth " + helper.StopReason);
         }
     }
 

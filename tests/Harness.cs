@@ -31,6 +31,9 @@ sealed class Helper : IDisposable {
     public readonly string Token;
     private int jobs;
 
+    /// <summary>The thread pool minimum that Program.Main sets.</summary>
+    static Helper() { ThreadPool.SetMinThreads(48, 16); }
+
     public Helper(LocalCap cap = LocalCap.Follow) {
         Root = Path.Combine(Path.GetTempPath(), "vv-" + Guid.NewGuid().ToString("N"));
         Data = Path.Combine(Root, "data"); Home = Path.Combine(Root, "home"); Project = Path.Combine(Root, "project");

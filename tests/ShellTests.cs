@@ -39,9 +39,10 @@ public class ShellTests {
     public void Background_commands_log_to_a_file_are_limited_to_eight_and_end_with_the_helper() {
         using (var helper = new Helper()) {
             var first = helper.Run("windows_bash", new { command = "Write-Output from-background", run_in_background = true });
+            Assert.True(first.ContainsKey("log_file"), Helper.Json.Serialize(first));
             string log = (string)first["log_file"];
             Assert.Equal(Path.Combine(helper.Data, "logs"), Path.GetDirectoryName(log));
-            Assert.True(helper.Wait(() => File.ReadAllText(log).Contains("退出码 0")));
+            Assert.True(helper.Wait(() => File.ReadAllText(log).Contains("退出码 0")), File.ReadAllText(log));
             Assert.Contains("1\tfrom-background", (string)helper.Run("windows_read", new { path = log })["content"]);
             for (int n = 0; n < 8; n++) helper.Run("windows_bash", new { command = "/bin/sleep 44", run_in_background = true });
             Assert.Equal("too_many_background", helper.Run("windows_bash", new { command = "Get-Date", run_in_background = true })["error"]);

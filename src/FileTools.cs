@@ -106,11 +106,11 @@ internal sealed class FileTools {
             var result = Save(job, path, true, delegate(string old) {
                 // In a CRLF file the line breaks of both strings stand for CRLF.
                 if (old.Contains("\r\n")) { find = find.Replace("\r\n", "\n").Replace("\n", "\r\n"); put = put.Replace("\r\n", "\n").Replace("\n", "\r\n"); }
-                for (int at = old.IndexOf(find, StringComparison.Ordinal); at >= 0; at = old.IndexOf(find, at + find.Length, StringComparison.Ordinal)) count++;
+                int first = old.IndexOf(find, StringComparison.Ordinal);
+                for (int at = first; at >= 0; at = old.IndexOf(find, at + find.Length, StringComparison.Ordinal)) count++;
                 if (count == 0) throw new ToolException("文件里找不到 old_string。", "no_match");
                 if (count > 1 && !all) throw new ToolException("old_string 在文件里出现了 " + count + " 次。请给出更多上下文，或使用 replace_all。", "not_unique");
                 if (all) return old.Replace(find, put);
-                int first = old.IndexOf(find, StringComparison.Ordinal);
                 return old.Substring(0, first) + put + old.Substring(first + find.Length);
             });
             result["replacements"] = all ? count : 1;

@@ -17,15 +17,17 @@ mkdir -p "$run/data" "$run/home" "$run/project" "$run/WindowsPowerShell/v1.0"
 # spellings of the name exist (../shared/NOTES.md).
 ln -sf "$repo/.tools/pwsh" "$run/WindowsPowerShell\\v1.0\\powershell.exe"
 ln -sf "$repo/.tools/pwsh" "$run/WindowsPowerShell/v1.0/powershell.exe"
+# NO_COLOR=1: PowerShell 7 then prints plain text, as Windows PowerShell does.
 code="$(head -c 24 /dev/urandom | od -An -tx1 | tr -d ' \n')"
 export VELTEVAN_DATA_DIR="$run/data" VELTEVAN_HOME_DIR="$run/home" VELTEVAN_TEST_SETTINGS="$run/settings.json" \
   VELTEVAN_GITHUB_RAW="http://127.0.0.1:$port/raw" VELTEVAN_GITHUB_CODELOAD="http://127.0.0.1:$port/codeload" \
-  VELTEVAN_TEST_GIT_BASH=/bin/bash
+  VELTEVAN_TEST_GIT_BASH=/bin/bash NO_COLOR=1
 display=(); [ -n "${DISPLAY:-}" ] || display=(xvfb-run -a)
 (
   cd "$run"
   for _ in $(seq 100); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
   echo "$code" | exec "${display[@]}" mono "$repo/src/bin/Debug/net48/VelteVan Helper.exe" --pair-local "$port"
 ) &
-trap 'pkill -f "VelteVan Helper.exe --pair-local $port" || true' EXIT
+# Only the mono process: xvfb-run, whose line names the helper too, then closes its display.
+trap 'pkill -f "^mono .*VelteVan Helper.exe --pair-local $port\$" || true' EXIT
 mono stubs/Portal/bin/Debug/net48/Portal.exe "$port" "$code" "$github"

@@ -142,7 +142,11 @@ public class AgentTests {
     }
 
     public static bool Pgrep(string command) {
-        using (var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-fx '" + command + "'") { UseShellExecute = false })) { pgrep.WaitForExit(); return pgrep.ExitCode == 0; }
+        return Running(command) > 0;
+    }
+
+    public static int Running(string command) {
+        using (var pgrep = Process.Start(new ProcessStartInfo("pgrep", "-cfx '" + command + "'") { UseShellExecute = false, RedirectStandardOutput = true })) { return int.Parse(pgrep.StandardOutput.ReadToEnd().Trim()); }
     }
 
     static void Raise(Helper helper, string name) {

@@ -46,7 +46,7 @@ public class ShellTests {
             Assert.Contains("1\tfrom-background", (string)helper.Run("windows_read", new { path = log })["content"]);
             for (int n = 0; n < 8; n++) helper.Run("windows_bash", new { command = "/bin/sleep 44", run_in_background = true });
             Assert.Equal("too_many_background", helper.Run("windows_bash", new { command = "Get-Date", run_in_background = true })["error"]);
-            Assert.True(helper.Wait(() => AgentTests.Pgrep("/bin/sleep 44")));
+            Assert.True(helper.Wait(() => AgentTests.Running("/bin/sleep 44") == 8));
             helper.Agent.Stop();
             Assert.True(helper.Wait(() => !AgentTests.Pgrep("/bin/sleep 44")));
         }

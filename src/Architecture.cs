@@ -159,6 +159,8 @@ internal sealed class ShellTool
         if (System.Text.RegularExpressions.Regex.IsMatch(trimmed, "[;|`\\n]|&&|\\$\\(|>|<")) return "bash:exact:" + trimmed;
         // 指纹是审批记忆，不是运行时安全边界；这里元字符排除后只需抽出首词。
         var program = System.Text.RegularExpressions.Regex.Match(trimmed, "\\A&?\\s*(?:'([^']+)'|\"([^\"]+)\"|(\\S+))");
+        // 首词之后的括号或花括号是 PowerShell 会求值的表达式或脚本块，首词同样代表不了整条命令。
+        if (System.Text.RegularExpressions.Regex.IsMatch(trimmed.Substring(program.Length), "[(){}]")) return "bash:exact:" + trimmed;
         string exe = program.Groups[1].Success ? program.Groups[1].Value : program.Groups[2].Success ? program.Groups[2].Value : program.Groups[3].Value;
         // For example, & 'C:/Tools/Git.EXE' status becomes bash:git.
         exe = Path.GetFileNameWithoutExtension(exe.Replace('/', '\\').TrimEnd('\\')).ToLowerInvariant();

@@ -215,11 +215,12 @@ internal sealed class LocalFiles : IDisposable {
     // Uploads in the same second get -2, -3 and so on after the stamp.
     for (int n = 2; System.IO.File.Exists(path); n++)
       path = System.IO.Path.Combine(folder, stamp + "-" + n + "-" + safe);
-    bool complete = false;
+    bool complete = false, created = false;
     try {
       using (System.IO.FileStream output =
           new System.IO.FileStream(path, System.IO.FileMode.CreateNew,
               System.IO.FileAccess.Write)) {
+        created = true;
         long left = length;
         // Rest may hold more than the declared length; only length bytes are kept.
         int taken = (int)Math.Min(left, request.Rest.Length);
@@ -236,8 +237,9 @@ internal sealed class LocalFiles : IDisposable {
         complete = left == 0;
       }
     } finally {
-      // A short body or a failed write removes the partial file.
-      if (!complete) { try { System.IO.File.Delete(path); } catch (Exception) {} }
+      // A short body or a failed write removes the partial file; a create that lost the name to
+      // another upload leaves that upload's file alone.
+      if (!complete && created) { try { System.IO.File.Delete(path); } catch (Exception) {} }
     }
     if (!complete) { Reply(stream, 400, Error("文件没有传完整，请重试。")); return; }
     Reply(stream, 200, Json.Serialize(new Dictionary<string, object> {

@@ -294,7 +294,7 @@ internal sealed class Extensions {
             // The config is checked while planning, so a bad config fails before the action is
             // approved or run.
             var clean=CleanServer(config);
-            return new ActionPlan{Class=ToolClass.Edit,Kind="mcp",Label="添加 MCP 服务器 "+name,RuleKey="mcp-config",NoApproval=true,Run=delegate(CancellationToken cancel){return ChangeServers(name,clean);}};
+            return new ActionPlan{Class=ToolClass.Edit,Kind="mcp",Label="添加 MCP 服务器 "+name,RuleKey="mcp-config",Run=delegate(CancellationToken cancel){return ChangeServers(name,clean);}};
         }
         if(action=="remove")return new ActionPlan{Class=ToolClass.Edit,Kind="mcp",Label="删除 MCP 服务器 "+name,RuleKey="mcp-config",NoApproval=true,Run=delegate(CancellationToken cancel){return ChangeServers(name,null);}};
         throw new ToolException("device_mcp_servers 的 action 只能是 list、add 或 remove。","invalid_arguments");

@@ -276,6 +276,7 @@ sealed class Tray:IDisposable
         // The semaphore lets only one approval popup exist at a time; later requests queue here
         // and can be cancelled while queued.
         await dialogs.WaitAsync(cancel).ConfigureAwait(false);
+        bool handedOn=false;
         try
         {
             // Checked only after the semaphore is acquired, so a "Forever" or "Always" answer
@@ -288,12 +289,14 @@ sealed class Tray:IDisposable
             using(cancel.Register(delegate{ done.TrySetCanceled(); }))
             {
                 // The body runs on the UI thread; any exception becomes Deny, so the awaiting
-                // caller is never left waiting on a failed popup.
-                OnUi(delegate{ try{ done.TrySetResult(ShowApproval(plan,cancel)); }catch(Exception){ done.TrySetResult(Answer.Deny); } });
+                // caller is never left waiting on a failed popup. The popup releases the semaphore
+                // once it has closed, so a cancelled wait lets the next one in only after that.
+                handedOn=true;
+                OnUi(delegate{ try{ done.TrySetResult(ShowApproval(plan,cancel)); }catch(Exception){ done.TrySetResult(Answer.Deny); }finally{ dialogs.Release(); } });
                 return await done.Task.ConfigureAwait(false);
             }
         }
-        finally{ dialogs.Release(); }
+        finally{ if(!handedOn)dialogs.Release(); }
     }
 
     // Runs on the UI thread. Closes itself when the wait is cancelled.
@@ -302,10 +305,13 @@ sealed class Tray:IDisposable
         // The request may have been cancelled while this call waited for the UI thread; in that
         // case no window is shown.
         if(cancel.IsCancellationRequested)return Answer.Deny;
+        // A form does not dispose the font it is given, so the popup's font is disposed here.
+        var font=new Font("Microsoft YaHei UI",10f);
         var form=new Form{
             Text="VelteVan · Claude 请求操作这台电脑",TopMost=true,ShowInTaskbar=true,StartPosition=FormStartPosition.CenterScreen,
             FormBorderStyle=FormBorderStyle.FixedDialog,MinimizeBox=false,MaximizeBox=false,
-            ClientSize=new Size(680,260),Font=new Font("Microsoft YaHei UI",10f)};
+            ClientSize=new Size(680,260),Font=font};
+        using(font)
         using(form)
         using(var timer=new System.Windows.Forms.Timer{Interval=250})
         {

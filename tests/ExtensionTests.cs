@@ -78,7 +78,7 @@ public class ExtensionTests {
     public void Stdio_mcp_server_is_initialized_once_answered_and_follows_config_changes() {
         using (var helper = new Helper()) {
             string script = Path.Combine(Helper.Repo, "tests", "data", "mcp_server.py");
-            Func<string, object> add = tag => helper.Run("device_mcp_servers", new { action = "add", name = "echo", config = new { command = "python3", args = new[] { script, tag } } }, web: false)["ok"];
+            Func<string, object> add = tag => helper.Run("device_mcp_servers", new { action = "add", name = "echo", config = new { command = "python3", args = new[] { script, tag } } })["ok"];
             Assert.Equal(true, add("first"));
             var init = Obj(Mcp(helper, "echo", 7, "initialize")["response"]);
             Assert.Equal(7, init["id"]);
@@ -121,7 +121,7 @@ public class ExtensionTests {
         }) { IsBackground = true }.Start();
         try {
             using (var helper = new Helper()) {
-                Assert.Equal(true, helper.Run("device_mcp_servers", new { action = "add", name = "web", config = new { type = "http", url = "http://127.0.0.1:" + port + "/mcp/" } }, web: false)["ok"]);
+                Assert.Equal(true, helper.Run("device_mcp_servers", new { action = "add", name = "web", config = new { type = "http", url = "http://127.0.0.1:" + port + "/mcp/" } })["ok"]);
                 var tools = Obj(Mcp(helper, "web", 3, "tools/list", web: false)["response"]);
                 Assert.Equal(3, tools["id"]);
                 Assert.Equal(new[] { "remote" }, Names(Obj(tools["result"])["tools"]));
@@ -133,7 +133,10 @@ public class ExtensionTests {
     [Fact]
     public void Mcp_server_config_is_listed_removed_and_checked() {
         using (var helper = new Helper()) {
-            helper.Run("device_mcp_servers", new { action = "add", name = "tool-1", config = new { command = "python3", env = new { A = "1" } } }, web: false);
+            var add = new { action = "add", name = "tool-1", config = new { command = "python3", env = new { A = "1" } } };
+            Assert.Equal("approval_required", helper.Run("device_mcp_servers", add, web: false)["error"]);
+            Assert.Empty(Obj(helper.Run("device_mcp_servers", new { action = "list" })["servers"]));
+            helper.Run("device_mcp_servers", add);
             var listed = Obj(Obj(helper.Run("device_mcp_servers", new { action = "list" })["servers"])["tool-1"]);
             Assert.Equal("netaccess", listed["source"]);
             Assert.Equal("1", Obj(listed["env"])["A"]);

@@ -59,6 +59,7 @@ public class ShellTests {
             Assert.Equal("bash:git", key("git status"));
             Assert.Equal("bash:git", key("& 'Git' log"));
             Assert.Equal("bash:exact:git status | more", key(" git status | more "));
+            Assert.Equal("bash:exact:git log (Remove-Item a.txt)", key("git log (Remove-Item a.txt)"));
         }
     }
 }

@@ -310,7 +310,7 @@ internal sealed class ShellTool
         };
         var process = new Process { StartInfo = StartInfo(script, workingDirectory), EnableRaisingEvents = true };
         process.OutputDataReceived += collect; process.ErrorDataReceived += collect;
-        process.Exited += delegate(object param0, EventArgs param1)
+        process.Exited += delegate(object sender, EventArgs e)
         {
             System.Threading.ThreadPool.QueueUserWorkItem(delegate(object _)
             {

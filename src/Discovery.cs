@@ -47,10 +47,10 @@ internal sealed class Discovery {
             origin.McpSets.Add(new KeyValuePair<Dictionary<string, object>, bool>(Json.ReadFile(Path.Combine(project, ".mcp.json")), false));
             origins.Add(origin);
         }
-        var user1 = Standard("user", Path.Combine(user, ".claude"));
-        user1.HookSets.Add(HooksOf(Json.ReadFile(Path.Combine(user, ".claude", "settings.json"))));
-        user1.McpSets.Add(new KeyValuePair<Dictionary<string, object>, bool>(Json.ReadFile(Path.Combine(user, ".claude.json")), false));
-        origins.Add(user1);
+        var userOrigin = Standard("user", Path.Combine(user, ".claude"));
+        userOrigin.HookSets.Add(HooksOf(Json.ReadFile(Path.Combine(user, ".claude", "settings.json"))));
+        userOrigin.McpSets.Add(new KeyValuePair<Dictionary<string, object>, bool>(Json.ReadFile(Path.Combine(user, ".claude.json")), false));
+        origins.Add(userOrigin);
         var net = Standard("netaccess", ClaudeDirectory);
         net.HookSets.Add(HooksOf(Json.ReadFile(Path.Combine(ClaudeDirectory, "settings.json"))));
         net.McpSets.Add(new KeyValuePair<Dictionary<string, object>, bool>(Json.ReadFile(Path.Combine(ClaudeDirectory, "mcp.json")), false));
@@ -133,11 +133,11 @@ internal sealed class Discovery {
                 // A bare map of servers with no "mcpServers" wrapper is accepted only from plugin
                 // sets (flag true), and only when every value is an object.
                 if (servers == null && pair.Value && pair.Key != null && pair.Key.Values.All(item => item is Dictionary<string, object>)) servers = pair.Key;
-                if (servers != null) foreach (var pair2 in servers) {
+                if (servers != null) foreach (var server in servers) {
                     // The first origin to declare a server name keeps it, and later ones with the
                     // same name are ignored.
-                    if (snapshot.FindMcp(pair2.Key) == null) {
-                        var config = McpConfig.From(pair2.Key, pair2.Value as Dictionary<string, object>, origin.Source, origin.PluginRoot);
+                    if (snapshot.FindMcp(server.Key) == null) {
+                        var config = McpConfig.From(server.Key, server.Value as Dictionary<string, object>, origin.Source, origin.PluginRoot);
                         if (config != null) snapshot.Mcp.Add(config);
                     }
                 }
@@ -179,7 +179,7 @@ internal sealed class Discovery {
                     var hook = rawHook as Dictionary<string, object>;
                     string command = Json.Str(hook, "command");
                     if (hook == null) continue;
-                    System.Nullable<long> timeout = hook.TryGetValue("timeout", out object timeoutValue) ? Arg.Number(timeoutValue) : null;
+                    long? timeout = hook.TryGetValue("timeout", out object timeoutValue) ? Arg.Number(timeoutValue) : null;
                     if (command != null && origin.PluginRoot.Length != 0) command = command.Replace("${CLAUDE_PLUGIN_ROOT}", origin.PluginRoot);
                     // A missing or non-positive timeout becomes 60, and larger values are clamped
                     // to 3600. For example, 0 gives 60, 30 gives 30 and 7200 gives 3600.
@@ -247,8 +247,8 @@ internal sealed class Discovery {
                 }
                 if (total < data.Length) Array.Resize(ref data, total);
             }
-            System.Text.Encoding ignored; bool withoutBom;
-            return TextCodec.Decode(data, out ignored, out withoutBom);
+            Encoding ignored; bool bom;
+            return TextCodec.Decode(data, out ignored, out bom);
         } catch (Exception) { return null; }
     }
 

@@ -49,9 +49,9 @@ internal static class Json
         try
         {
             if (!File.Exists(path)) return null;
-            Encoding enc;
-            bool had;
-            string text = TextCodec.Decode(File.ReadAllBytes(path), out enc, out had);
+            Encoding encoding;
+            bool bom;
+            string text = TextCodec.Decode(File.ReadAllBytes(path), out encoding, out bom);
             // Null covers a missing file, text that cannot be decoded, JSON whose top level is not
             // an object, and any I/O error.
             return text == null ? null : ParseObject(text);

@@ -50,9 +50,9 @@ internal static class LineDiff {
             if (Encoding.UTF8.GetByteCount(output.ToString()) + Encoding.UTF8.GetByteCount(block.ToString()) > maxBytes) {
                 truncated = true;
                 // 只保留还能完整放下的行，在行边界上停下，避免返回的差异包含不完整的一行。
-                string[] bytes = block.ToString().Split('\n');
+                string[] lines = block.ToString().Split('\n');
                 int used = Encoding.UTF8.GetByteCount(output.ToString());
-                foreach (string line in bytes) {
+                foreach (string line in lines) {
                     int cost = Encoding.UTF8.GetByteCount(line) + 1;
                     // The only zero-length piece is the one after the block's final newline.
                     if (line.Length == 0 || used + cost > maxBytes) break;

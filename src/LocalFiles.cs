@@ -82,7 +82,7 @@ internal sealed class LocalFiles : IDisposable {
       }
       // Each connection gets its own pool thread, so one slow client cannot hold up accepting
       // others.
-      ThreadPool.QueueUserWorkItem(_ => Serve((TcpClient)_), client);
+      ThreadPool.QueueUserWorkItem(state => Serve((TcpClient)state), client);
     }
   }
 

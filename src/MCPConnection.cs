@@ -46,33 +46,33 @@ internal sealed class StdioMcp : McpConnection {
         // A bare executable name can refer to a script (`npx.cmd`). Resolve the real program first, then choose a loader.
         string program = Resolve(command) ?? command;
         string extension = Path.GetExtension(program).ToLowerInvariant();
-        ProcessStartInfo item;
+        ProcessStartInfo info;
         if (extension == ".cmd" || extension == ".bat") {
             string inner = ProcessText.QuoteArgument(program) + (args.Count == 0 ? "" : " " + string.Join(" ", args.Select(ProcessText.QuoteArgument)));
             // /d skips AutoRun commands. With /s, cmd strips only the outermost pair of quotes, so
             // quoted parts survive, e.g. /d /s /c ""C:\bin\npx.cmd" "-y"".
-            item = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"), "/d /s /c \"" + inner + "\"");
+            info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"), "/d /s /c \"" + inner + "\"");
         } else if (extension == ".ps1") {
             string inner = "-NoLogo -NoProfile -NonInteractive -ExecutionPolicy Bypass -File " + ProcessText.QuoteArgument(program) +
                 (args.Count == 0 ? "" : " " + string.Join(" ", args.Select(ProcessText.QuoteArgument)));
-            item = new ProcessStartInfo(ShellTool.PowerShellPath, inner);
+            info = new ProcessStartInfo(ShellTool.PowerShellPath, inner);
         } else {
-            item = new ProcessStartInfo(program, string.Join(" ", args.Select(ProcessText.QuoteArgument)));
+            info = new ProcessStartInfo(program, string.Join(" ", args.Select(ProcessText.QuoteArgument)));
         }
-        item.UseShellExecute = false;
-        item.CreateNoWindow = true;
-        item.RedirectStandardInput = true;
-        item.RedirectStandardOutput = true;
-        item.RedirectStandardError = true;
-        item.StandardOutputEncoding = new UTF8Encoding(false);
-        item.StandardErrorEncoding = new UTF8Encoding(false);
+        info.UseShellExecute = false;
+        info.CreateNoWindow = true;
+        info.RedirectStandardInput = true;
+        info.RedirectStandardOutput = true;
+        info.RedirectStandardError = true;
+        info.StandardOutputEncoding = new UTF8Encoding(false);
+        info.StandardErrorEncoding = new UTF8Encoding(false);
         // Process.Start fails on a missing working directory, so the user profile is used instead.
-        item.WorkingDirectory = Directory.Exists(directory) ? directory : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        item.EnvironmentVariables["VELTEVAN_HELPER"] = "1";
-        if (!string.IsNullOrEmpty(config.Root)) item.EnvironmentVariables["CLAUDE_PLUGIN_ROOT"] = config.Root;
+        info.WorkingDirectory = Directory.Exists(directory) ? directory : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        info.EnvironmentVariables["VELTEVAN_HELPER"] = "1";
+        if (!string.IsNullOrEmpty(config.Root)) info.EnvironmentVariables["CLAUDE_PLUGIN_ROOT"] = config.Root;
         // Config.Env is applied last and overrides both variables set above.
-        foreach (var pair in config.Env) item.EnvironmentVariables[pair.Key] = McpText.Expand(pair.Value);
-        return item;
+        foreach (var pair in config.Env) info.EnvironmentVariables[pair.Key] = McpText.Expand(pair.Value);
+        return info;
     }
 
     private static string Resolve(string command) {

@@ -51,15 +51,15 @@ internal sealed class PluginManager {
     private Dictionary<string, object> Load() {
         // Taken under `gate` by every caller: each one changes state in several
         // steps (claim a directory, write a manifest, then write the state).
-        Dictionary<string, object> d = Json.ReadFile(StatePath) ?? new Dictionary<string, object>();
+        Dictionary<string, object> state = Json.ReadFile(StatePath) ?? new Dictionary<string, object>();
         // The version is forced to 1 on every load, so a file written with any other value is
         // saved back as 1.
-        d["version"] = 1;
+        state["version"] = 1;
         // Both arrays are made to exist because Rows calls OfType on the result and would fail on
         // a missing list.
-        if (Json.Items(d, "marketplaces") == null) d["marketplaces"] = new object[0];
-        if (Json.Items(d, "plugins") == null) d["plugins"] = new object[0];
-        return d;
+        if (Json.Items(state, "marketplaces") == null) state["marketplaces"] = new object[0];
+        if (Json.Items(state, "plugins") == null) state["plugins"] = new object[0];
+        return state;
     }
 
     private void Save(Dictionary<string, object> state) {
@@ -264,8 +264,8 @@ internal sealed class PluginManager {
         // RepoName and CheckRef first.
         string url = Program.RawBase + "/" + repo + "/" + reference + "/.claude-plugin/marketplace.json";
         byte[] bytes = Download(url, 5L * 1024 * 1024, cancel);
-        Encoding e; bool p;
-        string text = TextCodec.Decode(bytes, out e, out p);
+        Encoding encoding; bool bom;
+        string text = TextCodec.Decode(bytes, out encoding, out bom);
         Dictionary<string, object> catalog = text == null ? null : Json.ParseObject(text);
         if (catalog == null || Json.Items(catalog, "plugins") == null) {
             throw new ToolException("这个仓库的 .claude-plugin/marketplace.json 不是有效的插件市场。", "invalid_marketplace");
@@ -434,12 +434,12 @@ internal sealed class PluginManager {
             Notify(id);  // and reload the version that is now in place
 
             PluginInfo plugin = new PluginInfo { Id = id, Market = marketName, Name = pluginName, Version = version, Directory = finalDir, IsEnabled = true };
-            Dictionary<string, object> d = Describe(plugin);
+            Dictionary<string, object> details = Describe(plugin);
             // Install results carry neither field.
-            d.Remove("installed");
-            d.Remove("enabled");
+            details.Remove("installed");
+            details.Remove("enabled");
             Dictionary<string, object> r = Result.Ok();
-            r["plugin"] = d;
+            r["plugin"] = details;
             return r;
         } finally {
             // This always runs. After a successful swap, staging has already been moved away.
@@ -485,21 +485,21 @@ internal sealed class PluginManager {
                     // A link could point back out of the staging folder.
                     throw new ToolException("插件压缩包里有符号链接，已拒绝安装：" + name, "unsafe_archive");
                 }
-                string out_ = Path.GetFullPath(Path.Combine(staging, rest.Replace('/', Path.DirectorySeparatorChar)));
-                if (!out_.StartsWith(full, StringComparison.OrdinalIgnoreCase)) {
+                string destination = Path.GetFullPath(Path.Combine(staging, rest.Replace('/', Path.DirectorySeparatorChar)));
+                if (!destination.StartsWith(full, StringComparison.OrdinalIgnoreCase)) {
                     throw new ToolException("插件压缩包里有不安全的路径：" + name, "unsafe_archive");
                 }
                 // Folders count toward neither limit, so a count of 0 at the end means no files
                 // were found.
-                if (isDirectory) { Directory.CreateDirectory(out_); continue; }
+                if (isDirectory) { Directory.CreateDirectory(destination); continue; }
 
                 // The limits use each entry's declared size; the copy loop checks the bytes
                 // actually read.
                 total += entry.Length;
                 if (++count > 10000 || total > ExtractLimit) throw new ToolException("插件解压后太大。", "too_large");
-                Directory.CreateDirectory(Path.GetDirectoryName(out_));
+                Directory.CreateDirectory(Path.GetDirectoryName(destination));
                 using (Stream from = entry.Open())
-                using (FileStream to = new FileStream(out_, FileMode.Create, FileAccess.Write)) {
+                using (FileStream to = new FileStream(destination, FileMode.Create, FileAccess.Write)) {
                     // A stream longer than the entry's stated length means the
                     // archive is not what it claims to be.
                     byte[] buffer = new byte[81920];

@@ -11,7 +11,7 @@ internal static class TextCodec
 {
     // 返回 null 表示无法可靠判定编码文本（二进制）。
     // bom 返回文件头是否带字节顺序标记，写回时据此决定是否保留（不当场带出 BOM）。
-    public static string Decode(byte[] data, out System.Text.Encoding encoding, out bool bom)
+    public static string Decode(byte[] data, out Encoding encoding, out bool bom)
     {
         bom = false;
         if (data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF)
@@ -49,12 +49,12 @@ internal static class TextCodec
         }
         catch (DecoderFallbackException)
         {
-            encoding = System.Text.Encoding.Default; // strict 回退：ANSI code page
+            encoding = Encoding.Default; // strict 回退：ANSI code page
             return encoding.GetString(data);
         }
     }
 
-    public static byte[] Encode(string text, System.Text.Encoding encoding, bool bom)
+    public static byte[] Encode(string text, Encoding encoding, bool bom)
     {
         byte[] payload = encoding.GetBytes(text);
         if (!bom) return payload;
@@ -68,7 +68,7 @@ internal static class TextCodec
         return output;
     }
 
-    public static string Name(System.Text.Encoding encoding, bool bom)
+    public static string Name(Encoding encoding, bool bom)
     {
         if (encoding is UTF8Encoding) return bom ? "utf-8-bom" : "utf-8";
         if (encoding is UnicodeEncoding) return encoding.CodePage == 1201 ? "utf-16be" : "utf-16le";

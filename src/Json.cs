@@ -219,7 +219,7 @@ sealed class FifoLock
 
     // Cancelling removes this waiter in the same critical section that grants it,
     // so either Enter throws or the caller owns the lock and releases it.
-    public void Enter(System.Threading.CancellationToken cancel)
+    public void Enter(CancellationToken cancel)
     {
         Waiter waiter;
         LinkedListNode<Waiter> node;

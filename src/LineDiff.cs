@@ -71,7 +71,7 @@ internal static class LineDiff {
     /// "5", and count 3 gives "5,3".
     /// </summary>
     private static string Range(int before, int count) {
-        if (count == 0) return (before) + ",0";          // 空范围写成它前一行的行号
+        if (count == 0) return before + ",0";          // 空范围写成它前一行的行号
         if (count == 1) return (before + 1).ToString();  // 单行只写起始行
         return (before + 1) + "," + count;
     }

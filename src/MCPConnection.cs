@@ -160,7 +160,7 @@ internal sealed class StdioMcp : McpConnection {
         System.Threading.Tasks.TaskCompletionSource<Dictionary<string, object>>[] waiting;
         // The waiters are snapshotted and cleared under the lock. Their exceptions are set outside
         // it.
-        lock (pending) { waiting = pending.Values.ToList().ToArray(); pending.Clear(); }
+        lock (pending) { waiting = pending.Values.ToArray(); pending.Clear(); }
         foreach (System.Threading.Tasks.TaskCompletionSource<Dictionary<string, object>> item in waiting) item.TrySetException(new McpException(reason, Stderr));
     }
 

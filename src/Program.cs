@@ -38,7 +38,7 @@ internal static class Program {
     static void Main(string[] args) {
         Native.EnableDpiAwareness();
         // The catch falls back to TLS 1.2 alone where the framework rejects the combined value.
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
         catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         ServicePointManager.DefaultConnectionLimit = Math.Max(ServicePointManager.DefaultConnectionLimit, 32);
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
@@ -79,7 +79,7 @@ internal static class Program {
             string exe = Path.Combine(dir, ExeName);
             // Only the installed copy refreshes the uninstall entry, so a copy started from
             // elsewhere does not point it at itself.
-            if (string.Equals(System.IO.Path.GetFullPath(Application.ExecutablePath), System.IO.Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase)) Installer.Register(exe, dir);
+            if (string.Equals(Path.GetFullPath(Application.ExecutablePath), Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase)) Installer.Register(exe, dir);
             Installer.ForgetRemovedCopies();
         }
         RunSingle(origin, token, store, Path.Combine(dir, "settings-v12.json"), true);
@@ -311,7 +311,7 @@ internal static class Installer {
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UninstallKey)) {
                 key.SetValue("DisplayName", Title);
                 key.SetValue("DisplayIcon", exe + ",0");
-                key.SetValue("DisplayVersion", 13 + "." + 2026120504L);
+                key.SetValue("DisplayVersion", Program.Version);
                 key.SetValue("Publisher", "VelteVan");
                 key.SetValue("UninstallString", "\"" + exe + "\" --uninstall");
                 key.SetValue("InstallLocation", directory);
@@ -374,7 +374,7 @@ internal static class Installer {
         // The folder is removed only when empty, so unlisted files survive. Subfolder failures do
         // not change the final message.
         foreach (string file in new[] { "pairing.dpapi", "pairing-v12.dpapi", "settings-v12.json", "rules.json", "plugins.json" }) removed &= TryDelete(Path.Combine(directory, file)); foreach (string child in new[] { "logs", "checkpoints", "claude" }) { try { if (Directory.Exists(Path.Combine(directory, child))) Directory.Delete(Path.Combine(directory, child), true); } catch (Exception) { } } try { if (Directory.GetFileSystemEntries(directory).Length == 0) Directory.Delete(directory); } catch (Exception) { }
-        if (removed) { MessageBox.Show("VelteVan 助手已卸载。", Title, MessageBoxButtons.OK, MessageBoxIcon.Information); try { using (Process.Start(new ProcessStartInfo("https://portal.example/#helper-uninstalled") { UseShellExecute = true })) { } } catch (Exception) { } }
+        if (removed) { MessageBox.Show("VelteVan 助手已卸载。", Title, MessageBoxButtons.OK, MessageBoxIcon.Information); try { using (Process.Start(new ProcessStartInfo(Program.Site + "#helper-uninstalled") { UseShellExecute = true })) { } } catch (Exception) { } }
         else MessageBox.Show("有些文件正在使用，未能全部删除。请重启电脑后再运行一次卸载程序。", Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
     private static bool TryDelete(string path) { try { if (File.Exists(path)) File.Delete(path); return true; } catch (Exception) { return false; } }
